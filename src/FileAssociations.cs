@@ -340,7 +340,7 @@ internal static partial class FileAssociations
     /// Machine scope uses the 64-bit view so a 32-bit process reads and writes the same HKLM keys
     /// on install and uninstall.
     /// </summary>
-    private static RegistryKey Root(InstallScope scope) => scope == InstallScope.CurrentUser
+    internal static RegistryKey Root(InstallScope scope) => scope == InstallScope.CurrentUser
         ? RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Default)
         : RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
 

@@ -74,7 +74,7 @@ namespace PdfCentral.Setup
         /// Relaunches this same installer elevated, with the same switches. Returns
         /// <c>true</c> if the elevated copy finished successfully.
         /// </summary>
-        private static bool Elevate(string[] args)
+        internal static bool Elevate(string[] args)
         {
             string exe = Assembly.GetExecutingAssembly().Location;
             // Main receives arguments already unquoted, so any with a space is quoted again. For
