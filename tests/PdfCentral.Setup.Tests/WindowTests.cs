@@ -20,6 +20,19 @@ public class WindowTests
     }
 
     [Fact]
+    public void CancelBeforeInstallingExits1()
+    {
+        using var box = new Sandbox();
+        using var setup = box.Start(false, box.Setup);
+
+        PressEscape();
+
+        Assert.True(setup.WaitForExit(60000));
+        Assert.Equal(1, setup.ExitCode);
+        Assert.False(Directory.Exists(box.UserDir));
+    }
+
+    [Fact]
     public void AnErrorStaysShownAndGivesItsExitCode()
     {
         using var box = new Sandbox();
@@ -30,10 +43,14 @@ public class WindowTests
         for (int i = 0; i < 600 && !(File.Exists(log) && File.ReadAllText(log).Contains("FAILED (4)")); i++)
             Thread.Sleep(100);
         Assert.False(setup.HasExited);
-        Process.Start("xdotool", "search --sync --name \"^PDF Central Setup\" windowfocus key Escape")!.WaitForExit();
+        PressEscape();
 
         Assert.True(setup.WaitForExit(60000));
         Assert.Equal(4, setup.ExitCode);
         Assert.DoesNotContain("Elevated copy", File.ReadAllText(log));
     }
+
+    /// <summary>Escape on the setup window: its Cancel/Close button.</summary>
+    private static void PressEscape() => Process.Start("xdotool",
+        "search --sync --onlyvisible --name \"^PDF Central Setup\" windowfocus --sync key Escape")!.WaitForExit();
 }
