@@ -207,7 +207,7 @@ namespace PdfCentral.Setup
             });
         }
 
-        public void Percent(int value) => OnUiThread(() => _progress.Value = Math.Max(0, Math.Min(100, value)));
+        public void Percent(int value) => OnUiThread(() => _progress.Value = value);
 
         public bool Ask(string question, bool silentAnswer)
         {
