@@ -33,7 +33,13 @@ internal static class Installer
         }
     }
 
-    private static string SetupExe => Assembly.GetExecutingAssembly().Location;
+    /// <summary>This setup's executable. From .NET 6 on, Location names the managed DLL, or is empty
+    /// in a single-file build, so the process path is taken there.</summary>
+#if NET6_0_OR_GREATER
+    internal static string SetupExe => Environment.ProcessPath;
+#else
+    internal static string SetupExe => Assembly.GetExecutingAssembly().Location;
+#endif
 
     /// <summary>The reader's own settings, kept by uninstall unless the user asks otherwise.</summary>
     private static string DataDir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), FileAssociations.RegisteredName);

@@ -76,10 +76,11 @@ namespace PdfCentral.Setup
         /// </summary>
         internal static bool Elevate(string[] args)
         {
-            string exe = Assembly.GetExecutingAssembly().Location;
+            string exe = Installer.SetupExe;
             // Main receives arguments already unquoted, so any with a space is quoted again. For
             // example, /DIR=C:\My Apps becomes "/DIR=C:\My Apps" and still arrives as one switch.
-            string joined = string.Join(" ", args.Select(a => (a.Contains(' ') && !a.StartsWith("\"")) ? "\"" + a + "\"" : a));
+            // Trailing backslashes are doubled so they do not escape the closing quote.
+            string joined = string.Join(" ", args.Select(a => (a.Contains(' ') && !a.StartsWith("\"")) ? "\"" + a + new string('\\', a.Length - a.TrimEnd('\\').Length) + "\"" : a));
             try
             {
                 // The "runas" verb only brings up the elevation prompt when UseShellExecute is
