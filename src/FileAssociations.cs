@@ -180,15 +180,15 @@ internal static partial class FileAssociations
 
         // Read from this scope's own key, not the merged view, so what is saved is what this scope
         // had.
-        string previousOpenWith = ext.GetValue("") as string ?? "";
+        string previousDefault = ext.GetValue("") as string ?? "";
 
         // Returning before the vendor key is written keeps a reinstall from saving our own ProgId
         // as the previous default, which uninstall would then restore.
-        if (string.Equals(previousOpenWith, ProgId, StringComparison.OrdinalIgnoreCase))
+        if (string.Equals(previousDefault, ProgId, StringComparison.OrdinalIgnoreCase))
             return;   // Already ours, from an earlier install.
 
         using var vendor = root.CreateSubKey(VendorKey);
-        vendor!.SetValue(PreviousDefaultValue, previousOpenWith);  // empty value = none was set
+        vendor!.SetValue(PreviousDefaultValue, previousDefault);  // empty value = none was set
         ext.SetValue("", ProgId);
 
         Log.Write(current.Length == 0
@@ -296,9 +296,9 @@ internal static partial class FileAssociations
         {
             // This must name the same hive that Root(scope) wrote to, or the page looks for the
             // registration in the wrong place.
-            string machine = scope == InstallScope.AllUsers ? "registeredAppMachine" : "registeredAppUser";
+            string hiveParameter = scope == InstallScope.AllUsers ? "registeredAppMachine" : "registeredAppUser";
 
-            if (StartUri($"ms-settings:defaultapps?{machine}={Uri.EscapeDataString(RegisteredName)}"))
+            if (StartUri($"ms-settings:defaultapps?{hiveParameter}={Uri.EscapeDataString(RegisteredName)}"))
                 return;
         }
 
