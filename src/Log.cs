@@ -39,10 +39,9 @@ namespace PdfCentral.Setup
         {
             lock (Gate)
             {
-                var w = _writer;
                 // Writes are silently dropped when the file could not be opened or after Close.
-                if (w == null) return;
-                w.WriteLine(string.Format("{0:yyyy-MM-dd HH:mm:ss.fff}  {1}", DateTime.Now, message));
+                if (_writer == null) return;
+                _writer.WriteLine(string.Format("{0:yyyy-MM-dd HH:mm:ss.fff}  {1}", DateTime.Now, message));
             }
         }
 
